@@ -52,7 +52,7 @@ public sealed class NetworkMonitor : IDisposable
         _timer?.Stop();
         _timer?.Dispose();
 
-        var intervalMs = Math.Clamp(_settings.RefreshIntervalMs, 250, 5000);
+        var intervalMs = Math.Min(Math.Max(_settings.RefreshIntervalMs, 250), 5000);
         _timer = new System.Windows.Forms.Timer
         {
             Interval = intervalMs

@@ -67,7 +67,7 @@ public sealed class AppSettings
 
         if (enabled)
         {
-            var exePath = Environment.ProcessPath;
+            var exePath = Application.ExecutablePath;
             if (!string.IsNullOrEmpty(exePath))
             {
                 key.SetValue("NetMo", $"\"{exePath}\"");

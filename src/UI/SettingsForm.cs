@@ -130,8 +130,8 @@ public sealed class SettingsForm : Form
     {
         _allActiveRadio.Checked = _settings.UseAllActiveAdapters;
         _selectedRadio.Checked = !_settings.UseAllActiveAdapters;
-        _intervalInput.Value = Math.Clamp(_settings.RefreshIntervalMs, 250, 5000);
-        _offsetInput.Value = Math.Clamp(_settings.DisplayOffsetX, -500, 500);
+        _intervalInput.Value = Math.Min(Math.Max(_settings.RefreshIntervalMs, 250), 5000);
+        _offsetInput.Value = Math.Min(Math.Max(_settings.DisplayOffsetX, -500), 500);
         _startupCheckBox.Checked = _settings.StartWithWindows;
         _backgroundModeCombo.SelectedIndex = _settings.BackgroundMode == OverlayBackgroundMode.MatchTaskbar ? 1 : 0;
 

@@ -50,9 +50,9 @@ public sealed class TaskbarOverlayForm : Form
     protected override void OnHandleCreated(EventArgs e)
     {
         base.OnHandleCreated(e);
-        var exStyle = NativeMethods.GetWindowLongPtr(Handle, NativeMethods.GwlExStyle);
-        var newExStyle = new nint(exStyle.ToInt64() | NativeMethods.WsExToolWindow | NativeMethods.WsExNoActivate);
-        NativeMethods.SetWindowLongPtr(Handle, NativeMethods.GwlExStyle, newExStyle);
+        var exStyle = NativeMethods.GetWindowLongPtr(Handle, NativeMethods.GWL_EXSTYLE);
+        var newExStyle = new IntPtr(exStyle.ToInt64() | NativeMethods.WS_EX_TOOLWINDOW | NativeMethods.WS_EX_NOACTIVATE);
+        NativeMethods.SetWindowLongPtr(Handle, NativeMethods.GWL_EXSTYLE, newExStyle);
         ApplyLayeredAttributes();
     }
 
@@ -112,7 +112,7 @@ public sealed class TaskbarOverlayForm : Form
 
         if (IsHandleCreated && !_embedded)
         {
-            NativeMethods.ShowWindow(Handle, NativeMethods.SwHide);
+            NativeMethods.ShowWindow(Handle, NativeMethods.SW_HIDE);
         }
     }
 
@@ -123,12 +123,12 @@ public sealed class TaskbarOverlayForm : Form
             return;
         }
 
-        NativeMethods.SetParent(Handle, nint.Zero);
-        var style = NativeMethods.GetWindowLongPtr(Handle, NativeMethods.GwlStyle);
-        var newStyle = new nint((style.ToInt64() & ~NativeMethods.WsChild) | NativeMethods.WsPopup);
-        NativeMethods.SetWindowLongPtr(Handle, NativeMethods.GwlStyle, newStyle);
+        NativeMethods.SetParent(Handle, IntPtr.Zero);
+        var style = NativeMethods.GetWindowLongPtr(Handle, NativeMethods.GWL_STYLE);
+        var newStyle = new IntPtr((style.ToInt64() & ~NativeMethods.WS_CHILD) | NativeMethods.WS_POPUP);
+        NativeMethods.SetWindowLongPtr(Handle, NativeMethods.GWL_STYLE, newStyle);
         _embedded = false;
-        _taskbarHost = nint.Zero;
+        _taskbarHost = IntPtr.Zero;
     }
 
     protected override void OnPaintBackground(PaintEventArgs e)
@@ -179,14 +179,14 @@ public sealed class TaskbarOverlayForm : Form
             return;
         }
 
-        var exStyle = NativeMethods.GetWindowLongPtr(Handle, NativeMethods.GwlExStyle);
+        var exStyle = NativeMethods.GetWindowLongPtr(Handle, NativeMethods.GWL_EXSTYLE);
         if (_transparentMode)
         {
-            NativeMethods.SetWindowLongPtr(Handle, NativeMethods.GwlExStyle, new nint(exStyle.ToInt64() | NativeMethods.WsExLayered));
+            NativeMethods.SetWindowLongPtr(Handle, NativeMethods.GWL_EXSTYLE, new IntPtr(exStyle.ToInt64() | NativeMethods.WS_EX_LAYERED));
         }
         else
         {
-            NativeMethods.SetWindowLongPtr(Handle, NativeMethods.GwlExStyle, new nint(exStyle.ToInt64() & ~NativeMethods.WsExLayered));
+            NativeMethods.SetWindowLongPtr(Handle, NativeMethods.GWL_EXSTYLE, new IntPtr(exStyle.ToInt64() & ~NativeMethods.WS_EX_LAYERED));
         }
     }
 
@@ -197,7 +197,7 @@ public sealed class TaskbarOverlayForm : Form
             return false;
         }
 
-        if (_embedded && _taskbarHost != nint.Zero)
+        if (_embedded && _taskbarHost != IntPtr.Zero)
         {
             return true;
         }
@@ -208,9 +208,9 @@ public sealed class TaskbarOverlayForm : Form
         }
 
         _taskbarHost = host;
-        var style = NativeMethods.GetWindowLongPtr(Handle, NativeMethods.GwlStyle);
-        var newStyle = new nint((style.ToInt64() & ~NativeMethods.WsPopup) | NativeMethods.WsChild | NativeMethods.WsVisible);
-        NativeMethods.SetWindowLongPtr(Handle, NativeMethods.GwlStyle, newStyle);
+        var style = NativeMethods.GetWindowLongPtr(Handle, NativeMethods.GWL_STYLE);
+        var newStyle = new IntPtr((style.ToInt64() & ~NativeMethods.WS_POPUP) | NativeMethods.WS_CHILD | NativeMethods.WS_VISIBLE);
+        NativeMethods.SetWindowLongPtr(Handle, NativeMethods.GWL_STYLE, newStyle);
         NativeMethods.SetParent(Handle, host);
         TopMost = false;
         _embedded = true;
@@ -317,7 +317,7 @@ public sealed class TaskbarOverlayForm : Form
         {
             NativeMethods.SetWindowPos(Handle, NativeMethods.HWND_TOP,
                 clientBounds.X, clientBounds.Y, clientBounds.Width, clientBounds.Height,
-                NativeMethods.SwpNoActivate | NativeMethods.SwpShowWindow);
+                NativeMethods.SWP_NOACTIVATE | NativeMethods.SWP_SHOWWINDOW);
             _lastClientBounds = clientBounds;
         }
 

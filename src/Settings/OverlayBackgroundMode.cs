@@ -1,0 +1,7 @@
+namespace NetMo.Settings;
+
+public enum OverlayBackgroundMode
+{
+    Transparent,
+    MatchTaskbar
+}
