@@ -121,7 +121,7 @@ public sealed class NetworkMonitor : IDisposable
 
             try
             {
-                var stats = nic.GetIPStatistics();
+                var stats = nic.GetIPv4Statistics();
                 downloadTotal += stats.BytesReceived;
                 uploadTotal += stats.BytesSent;
             }
