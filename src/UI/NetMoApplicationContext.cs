@@ -84,6 +84,7 @@ public sealed class NetMoApplicationContext : ApplicationContext
         _overlay.DetachFromTaskbar();
         _layoutTimer.Dispose();
         _monitor.Dispose();
+        _trayIcon.Dispose();
         Environment.Exit(0);
     }
 
