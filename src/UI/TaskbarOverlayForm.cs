@@ -12,7 +12,7 @@ public sealed class TaskbarOverlayForm : Form
     private readonly Font _font;
     private readonly StringFormat _stringFormat;
     private AppSettings _settings;
-    private nint _taskbarHost;
+    private IntPtr _taskbarHost;
     private bool _embedded;
     private bool _refreshScheduled;
     private bool _pendingFullRefresh;
